@@ -766,10 +766,10 @@ namespace TorroRel
             // An unpaid result is passed to the policy as a completed free trial.
             unpaid = sso == SsoFinish.Unpaid;
             var showSuccess = SignupSuccessPolicy.ShouldShow(
-                afterCheckoutThisVisit: false,
+                fromSubscribeWebView: unpaid,
                 signupIntent: useSignup,
-                completedFreeTrial: unpaid,
-                alreadySubscriber: false);
+                afterCheckout: false,
+                alreadyOnConnect: false);
             await EnterConnectOrSubscribeAsync(
                 afterSuccessfulCheckout: false,
                 showSuccessPane: showSuccess);
@@ -1140,5 +1140,9 @@ namespace TorroRel
         private LinkLabel linkLabel1;
         private LinkLabel linkLabel2;
         private Label label1;
+
+        // placeholder: issue 3
+        private void AddAuthWordmark(Control content, int top, int width) =>
+            WordmarkBox.Add(content, top, width, 200, 36);
     }
 }
