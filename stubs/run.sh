@@ -25,7 +25,14 @@ for name, value in (("PortalRoot", portal), ("VpnServiceEndpoint", vpn)):
 open(path, "w").write(text)
 PY
 
+# The stand-ins run until the app exits.
+pids=()
+trap 'kill "${pids[@]}" 2>/dev/null || true' EXIT
+standin() { mono "$@" & pids+=($!); }
+# stand-ins
+
 if [ -z "${DISPLAY:-}" ]; then
-    exec xvfb-run -a mono "$exe" "$@"
+    xvfb-run -a mono "$exe" "$@"
+else
+    mono "$exe" "$@"
 fi
-exec mono "$exe" "$@"
