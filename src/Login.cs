@@ -436,9 +436,11 @@ namespace TorroRel
             linkLabel1.BackColor = Color.Transparent;
             linkLabel1.LinkBehavior = LinkBehavior.AlwaysUnderline;
             linkLabel1.AutoSize = false;
-            linkLabel1.TextAlign = ContentAlignment.MiddleRight;
-            linkLabel1.Size = new Size(360, 24);
-            linkLabel1.Location = new Point(0, 338);
+            // Sized to its text and placed against the right edge: Mono's LinkLabel draws no text
+            // when TextAlign is not left-aligned.
+            linkLabel1.TextAlign = ContentAlignment.MiddleLeft;
+            linkLabel1.Size = new Size(Math.Min(360, linkLabel1.PreferredWidth), 24);
+            linkLabel1.Location = new Point(360 - linkLabel1.Width, 338);
             linkLabel1.LinkClicked += this.linkLabel1_LinkClicked;
             content.Controls.Add(linkLabel1);
 
@@ -1141,8 +1143,15 @@ namespace TorroRel
         private LinkLabel linkLabel2;
         private Label label1;
 
-        // placeholder: issue 3
-        private void AddAuthWordmark(Control content, int top, int width) =>
-            WordmarkBox.Add(content, top, width, 200, 36);
+        /// <summary>
+        /// The 200×36 wordmark centred across the sign-in panel at <paramref name="top"/>; its
+        /// transparent box shows the panel's background crop.
+        /// </summary>
+        private void AddAuthWordmark(Control content, int top, int width)
+        {
+            var wordmark = WordmarkBox.Add(content, top, width, 200, 36);
+            wordmark.Name = "picAuthWordmark";
+            wordmark.AccessibleName = Text;
+        }
     }
 }

@@ -38,11 +38,7 @@ static class Program
         // Locations are loaded before Login is built.
         Global.loadLocations();
 
-        // First-run gate: decided from the saved first-run, privacy and notification flags.
-        bool isFirstRunActive = FirstRunGate.ShouldShow(
-            Properties.Settings.Default.HasSeenFirstRun,
-            Properties.Settings.Default.AcceptedPrivacy,
-            Properties.Settings.Default.HasSeenNotificationPrompt);
+        bool isFirstRunActive = ReadFirstRunGate(args);
         Login login = new Login(
             false,
             isFirstRunActive);
@@ -59,5 +55,24 @@ static class Program
             // Rethrowing after logging lets a failure in the message loop still end the process.
             throw;
         }
+    }
+
+    /// <summary>
+    /// A replay request (the argument, Shift held at start, or the environment variable) clears
+    /// the saved flags first; then the first-run gate is decided from the saved first-run,
+    /// privacy and notification flags.
+    /// </summary>
+    internal static bool ReadFirstRunGate(string[] args)
+    {
+        if (FirstRunGate.WantsReset(args, (Control.ModifierKeys & Keys.Shift) == Keys.Shift,
+                Environment.GetEnvironmentVariable(FirstRunGate.ResetEnv)))
+        {
+            FirstRunFlags.Reset();
+        }
+
+        return FirstRunGate.ShouldShow(
+            Properties.Settings.Default.HasSeenFirstRun,
+            Properties.Settings.Default.AcceptedPrivacy,
+            Properties.Settings.Default.HasSeenNotificationPrompt);
     }
 }

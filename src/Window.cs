@@ -265,10 +265,14 @@ internal sealed class BackChevron : PictureBox
             return null;
         }
 
-        // The rotation is applied to a new Bitmap, so the image returned by UiTheme.Chevron is
-        // never flipped in place.
-        Image flipped = new Bitmap(source);
-        flipped.RotateFlip(RotateFlipType.RotateNoneFlipX);
+        // The mirror is drawn into a new Bitmap, so the image returned by UiTheme.Chevron is never
+        // flipped in place. Drawing to mirrored corners works where RotateFlip does nothing
+        // (libgdiplus under Mono).
+        var flipped = new Bitmap(source.Width, source.Height);
+        using (var g = Graphics.FromImage(flipped))
+        {
+            g.DrawImage(source, new[] { new Point(source.Width, 0), new Point(0, 0), new Point(source.Width, source.Height) });
+        }
         return flipped;
     }
 }
