@@ -309,7 +309,7 @@ namespace TorroRel
         {
             if (TopLevel)
                 return this;
-            return FindForm() is Form f ? f : this;
+            return TopLevelControl is Form f ? f : this;
         }
 
         /// <summary>
@@ -1524,7 +1524,7 @@ namespace TorroRel
         /// </summary>
         private void SizeDrawer()
         {
-            int width = SideMenuMotion.DrawerWidth(panel1.Width, ClientSize.Width, DeviceDpi);
+            int width = SideMenuMotion.DrawerWidth(panel1.Width, ClientSize.Width, (int)CurrentAutoScaleDimensions.Width);
             pnlSettings.Height = ClientSize.Height;
             if (pnlSettings.Width != width)
                 pnlSettings.Width = width;

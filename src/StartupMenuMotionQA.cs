@@ -222,6 +222,10 @@ internal static class SafeGdi
         try
         {
             RectangleF bounds = g.VisibleClipBounds;
+            // Mono reports the visible clip of a control with a transparent background shifted by
+            // the control's location (sizes can go negative); its clip bounds are right.
+            if (Type.GetType("Mono.Runtime") is not null && (bounds.Width < 1 || bounds.Height < 1))
+                bounds = g.ClipBounds;
             return bounds.Width >= 1 && bounds.Height >= 1
                 && !float.IsNaN(bounds.Width) && !float.IsNaN(bounds.Height)
                 && !float.IsInfinity(bounds.Width) && !float.IsInfinity(bounds.Height);
