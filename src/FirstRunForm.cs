@@ -548,7 +548,9 @@ internal sealed class FirstRunForm : Form
         {
             Name = "btnHelp",
             Anchor = AnchorStyles.Top | AnchorStyles.Right,
-            Location = new Point(Math.Max(8, 937 - 48), 14)
+            // Placed from the page's current width; the right anchor then keeps it 48 px from the
+            // right edge as the page grows to the client size.
+            Location = new Point(Math.Max(8, page.Width - 48), 14)
         };
         help.Click += (_, _) => HelpSheet.Open(this);
         page.Controls.Add(help);

@@ -704,6 +704,9 @@ namespace TorroRel
             RemoveOutgoing(form);
 
             if (choice == FirstRunChoice.SignUp) {
+                // The guide hid the help button; the sign-in panel beneath the sign-up flow gets
+                // it back, as RevealPreparedSignIn does on the Log In path.
+                SetSignInHelpVisible(true);
                 _ = ShowSignUp();
             }
             else {
