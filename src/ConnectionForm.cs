@@ -1524,7 +1524,9 @@ namespace TorroRel
         /// </summary>
         private void SizeDrawer()
         {
-            int width = SideMenuMotion.DrawerWidth(panel1.Width, ClientSize.Width, DeviceDpi);
+            // DeviceDpi is read through reflection: Mono's Control has no such property.
+            int width = SideMenuMotion.DrawerWidth(panel1.Width, ClientSize.Width,
+                (int?)typeof(Control).GetProperty("DeviceDpi")?.GetValue(this) ?? 96);
             pnlSettings.Height = ClientSize.Height;
             if (pnlSettings.Width != width)
                 pnlSettings.Width = width;

@@ -168,7 +168,7 @@ namespace TorroRel
                         callback.Error = "Google sign-in returned a token for the wrong app. Mivizo expects the Web client id_token.";
                         return SsoFinish.Failed;
                     }
-                    pairs.Add(new("client_id", "YOUR_GOOGLE_WEB_CLIENT_ID.apps.googleusercontent.com"));
+                    pairs.Add(new("client_id", GoogleOAuth.WebClientId));
                 }
 
                 var content = new FormUrlEncodedContent(pairs);

@@ -16,7 +16,10 @@ folder = os.path.join(home, "TorroRel", "TorroRel.exe_Url_" + hashlib.sha1(("fil
 path = os.path.join(folder, "user.config")
 os.makedirs(folder, exist_ok=True)
 text = open(path).read() if os.path.exists(path) else (
-    '<?xml version="1.0" encoding="utf-8"?>\n<configuration>\n  <userSettings><TorroRel.Properties.Settings>\n'
+    '<?xml version="1.0" encoding="utf-8"?>\n<configuration>\n  <configSections>\n'
+    '    <sectionGroup name="userSettings" type="System.Configuration.UserSettingsGroup, System, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b77a5c561934e089">\n'
+    '      <section name="TorroRel.Properties.Settings" type="System.Configuration.ClientSettingsSection, System, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b77a5c561934e089" requirePermission="false" />\n'
+    '    </sectionGroup>\n  </configSections>\n  <userSettings><TorroRel.Properties.Settings>\n'
     '</TorroRel.Properties.Settings></userSettings>\n</configuration>\n')
 for name, value in (("PortalRoot", portal), ("VpnServiceEndpoint", vpn)):
     text = re.sub(r'\s*<setting name="%s" serializeAs="String">\s*<value>[^<]*</value>\s*</setting>' % name, "", text)
@@ -30,6 +33,7 @@ pids=()
 trap 'kill "${pids[@]}" 2>/dev/null || true' EXIT
 standin() { mono "$@" & pids+=($!); }
 # stand-ins
+standin stubs/Portal/bin/Debug/net48/Portal.exe --port "${PORTAL_PORT:-8765}"
 
 if [ -z "${DISPLAY:-}" ]; then
     xvfb-run -a mono "$exe" "$@"

@@ -110,6 +110,15 @@ public sealed class CoreWebView2 : IDisposable
                 var title = Regex.Match(html, @"<title[^>]*>(.*?)</title>", RegexOptions.Singleline | RegexOptions.IgnoreCase);
                 _show((Clean(title.Groups[1].Value) + "\n\n" + PlainText(html)).Trim());
                 NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs(status is >= 200 and < 300, status));
+                // A <meta http-equiv="refresh"> reloads the page (or its url) after the delay, as
+                // a browser does, unless another navigation has started by then.
+                var refresh = Regex.Match(html, @"<meta\s+http-equiv=[""']?refresh[""']?\s+content=[""']?(\d+)\s*(?:;\s*url=([^""'>]+))?", RegexOptions.IgnoreCase);
+                if (refresh.Success)
+                {
+                    await Task.Delay(TimeSpan.FromSeconds(int.Parse(refresh.Groups[1].Value)));
+                    if (generation == _generation)
+                        _ = LoadAsync(refresh.Groups[2].Success ? new Uri(target, WebUtility.HtmlDecode(refresh.Groups[2].Value.Trim())).AbsoluteUri : target.AbsoluteUri, false);
+                }
                 return;
             }
         }
@@ -136,8 +145,12 @@ public sealed class CoreWebView2 : IDisposable
     private static string Clean(string text) =>
         Regex.Replace(WebUtility.HtmlDecode(Regex.Replace(text, "<[^>]*>", " ")), @"\s+", " ").Trim();
 
-    /// <summary>Releases the HTTP client.</summary>
-    public void Dispose() => _http.Dispose();
+    /// <summary>Stops pending refreshes and releases the HTTP client.</summary>
+    public void Dispose()
+    {
+        _generation++;
+        _http.Dispose();
+    }
 }
 
 /// <summary>Settings of a <see cref="CoreWebView2"/>.</summary>
