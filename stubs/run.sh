@@ -33,6 +33,7 @@ pids=()
 trap 'kill "${pids[@]}" 2>/dev/null || true' EXIT
 standin() { mono "$@" & pids+=($!); }
 # stand-ins
+standin stubs/Portal/bin/Debug/net48/Portal.exe --port "${PORTAL_PORT:-8765}"
 
 if [ -z "${DISPLAY:-}" ]; then
     xvfb-run -a mono "$exe" "$@"
