@@ -1518,13 +1518,23 @@ namespace TorroRel
             ExternalBrowser.Open(this, url);
         }
 
+        /// <summary>Mono's WinForms has no Control.DeviceDpi; 96 there.</summary>
+        private int DeviceDpiOr96()
+        {
+            try { return ReadDeviceDpi(); }
+            catch (MissingMethodException) { return 96; }
+        }
+
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private int ReadDeviceDpi() => DeviceDpi;
+
         /// <summary>
         /// Resizing keeps the drawer parked only while it is closed and not animating; moving it
         /// mid-slide would make it jump.
         /// </summary>
         private void SizeDrawer()
         {
-            int width = SideMenuMotion.DrawerWidth(panel1.Width, ClientSize.Width, DeviceDpi);
+            int width = SideMenuMotion.DrawerWidth(panel1.Width, ClientSize.Width, DeviceDpiOr96());
             pnlSettings.Height = ClientSize.Height;
             if (pnlSettings.Width != width)
                 pnlSettings.Width = width;
