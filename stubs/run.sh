@@ -30,6 +30,7 @@ pids=()
 trap 'kill "${pids[@]}" 2>/dev/null || true' EXIT
 standin() { mono "$@" & pids+=($!); }
 # stand-ins
+standin stubs/VpnService/bin/Debug/net48/VpnService.exe --port "${VPN_PORT:-7505}"
 
 if [ -z "${DISPLAY:-}" ]; then
     xvfb-run -a mono "$exe" "$@"

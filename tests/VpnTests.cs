@@ -1,0 +1,238 @@
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using VpnService;
+
+namespace TorroRel.Tests;
+
+/// <summary>
+/// The VPN jobs through VPNServiceBridge as ConnectionForm calls it (or ConnectionForm itself),
+/// against the VPN service stand-in on a free port; then the rules of the new classes.
+/// </summary>
+public sealed class VpnTests : IDisposable
+{
+    private readonly VpnServiceStandIn _service = VpnServiceStandIn.Start(0);
+    private readonly string _endpoint = Properties.Settings.Default.VpnServiceEndpoint;
+    private readonly VPNServiceBridge _vpn = new();
+
+    public VpnTests() => Properties.Settings.Default.VpnServiceEndpoint = _service.Endpoint;
+
+    public void Dispose()
+    {
+        _service.Dispose();
+        Properties.Settings.Default.VpnServiceEndpoint = _endpoint;
+    }
+
+    private static string Config(string host) => $"client\ndev tun\nproto udp\nremote {host} 1194\n";
+
+    private async Task<ConnectClickAction> ClickAction()
+    {
+        var (rc, status) = await _vpn.Status();
+        return ConnectClickPolicy.FromStatus(rc == CommandResponse.Success, status);
+    }
+
+    /// <summary>TUN/TAP read and write bytes, read as timer1_Tick reads them.</summary>
+    private async Task<(long, long)> Counters()
+    {
+        string[] lines = (await _vpn.Statistics()).Item2.Split(new[] { "\r\n" }, StringSplitOptions.None);
+        return (long.Parse(lines[3].Split(',')[1]), long.Parse(lines[4].Split(',')[1]));
+    }
+
+    [Fact]
+    public async Task ConnectStartsTheServersConfigAndTheCountersGrow()
+    {
+        var server = new Server { Id = 7, Name = "Sydney", Base64Data = Convert.ToBase64String(Encoding.UTF8.GetBytes(Config("syd.example"))) };
+        Assert.Equal(ConnectClickAction.Connect, await ClickAction());
+
+        var (rc, _) = await _vpn.StartVPN(Encoding.UTF8.GetString(Convert.FromBase64String(server.Base64Data)), "a@b.c", "pw");
+
+        Assert.Equal(CommandResponse.Success, rc);
+        Assert.Equal(ConnectionState.Connected, _vpn.connectionState);
+        var (read1, write1) = await Counters();
+        await Task.Delay(600);
+        var (read2, write2) = await Counters();
+        Assert.True(read2 > read1 && write2 > write1);
+    }
+
+    [Fact]
+    public async Task SecondClickDisconnects()
+    {
+        await _vpn.StartVPN(Config("syd.example"), "a@b.c", "pw");
+        Assert.Equal(ConnectClickAction.Disconnect, await ClickAction());
+
+        await _vpn.StopVPN();
+
+        Assert.Equal(ConnectionState.Disconnected, _vpn.connectionState);
+        Assert.Equal(ConnectClickAction.Connect, await ClickAction());
+    }
+
+    [Theory]
+    [InlineData("client\ndev tun\n", "pw", null)]
+    [InlineData("client\nremote syd.example 1194\n", "", "rejected the sign-in")]
+    public async Task RefusedStartShowsErrorCopysTextAndStaysDisconnected(string config, string password, string? expected)
+    {
+        var (rc, result) = await _vpn.StartVPN(config, "a@b.c", password);
+
+        // As ConnectSelectedServerAsync words it.
+        string text = ErrorCopy.HumanizeConnect(string.IsNullOrWhiteSpace(result) ? ErrorCopy.ServiceUnavailable(null) : result,
+            !TapAdapter.IsPresent());
+        Assert.NotEqual(CommandResponse.Success, rc);
+        Assert.Equal(ConnectionState.Disconnected, _vpn.connectionState);
+        Assert.Contains(expected ?? ErrorCopy.HumanizeConnect("", !TapAdapter.IsPresent()), text);
+        Assert.Equal(ConnectClickAction.Connect, await ClickAction());
+    }
+
+    [Fact]
+    public async Task SwitchingServerStopsTheTunnelAndConnectsTheNewOne()
+    {
+        await _vpn.StartVPN(Config("syd.example"), "a@b.c", "pw");
+        Assert.True(SwitchServerCopy.ShouldPrompt(_vpn.connectionState == ConnectionState.Connected, false, false));
+        string body = SwitchServerCopy.Body("Sydney", "Tokyo");
+        Assert.Contains("Sydney", body);
+        Assert.Contains("Tokyo", body);
+
+        await _vpn.StopVPN();
+        Assert.Equal("terminated", (await _vpn.Status()).Item2);
+        var (rc, _) = await _vpn.StartVPN(Config("tyo.example"), "a@b.c", "pw");
+
+        Assert.Equal(CommandResponse.Success, rc);
+        Assert.Equal("running", (await _vpn.Status()).Item2);
+    }
+
+    [Fact]
+    public async Task DroppedTunnelIsSeenAndTheReconnectStartRestoresIt()
+    {
+        string config = Config("syd.example");
+        await _vpn.StartVPN(config, "a@b.c", "pw");
+        _service.Drop();
+
+        Assert.Equal("terminated", (await _vpn.Status()).Item2);
+        var (rc, _) = await _vpn.StartVPN(config, "a@b.c", "pw");
+
+        Assert.Equal(CommandResponse.Success, rc);
+        Assert.Equal(ConnectionState.Connected, _vpn.connectionState);
+        _service.Dispose();
+        Assert.Equal(CommandResponse.ServiceUnavailable, (await _vpn.StartVPN(config, "a@b.c", "pw")).Item1);
+        Assert.Equal(ConnectionState.Disconnected, _vpn.connectionState);
+    }
+
+    [Fact]
+    public async Task ResetProfileForgetsTheTunnelAndTheCachedList()
+    {
+        string path = LocalVpnProfile.CachedServerListPath;
+        byte[]? kept = File.Exists(path) ? File.ReadAllBytes(path) : null;
+        try
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+            File.WriteAllText(path, "{\"Servers\":[]}");
+            await _vpn.StartVPN(Config("syd.example"), "a@b.c", "pw");
+
+            var (rc, output) = await _vpn.ResetProfile();
+            LocalVpnProfile.ClearCachedFiles();
+
+            Assert.Equal(CommandResponse.Success, rc);
+            Assert.False(ErrorCopy.LooksLikeServiceUnavailable(output));
+            Assert.False(File.Exists(path));
+            Assert.Equal("terminated", (await _vpn.Status()).Item2);
+        }
+        finally
+        {
+            if (kept is not null)
+                File.WriteAllBytes(path, kept);
+        }
+    }
+
+    [Fact]
+    public void ClosingHidesToTrayWhileSignedInAndStopsTheTunnelOtherwise()
+    {
+        // Blocking waits off the UI thread: the form's WinForms context is not pumped here.
+        string Status() => Task.Run(() => _vpn.Status()).Result.Item2;
+        bool loggedIn = Global.Loggedin;
+        Task.Run(() => _vpn.StartVPN(Config("syd.example"), "a@b.c", "pw")).Wait();
+        using var home = new ConnectionForm();
+        try
+        {
+            _ = home.Handle;
+            Global.Loggedin = true;
+            home.Close();
+            Assert.False(home.IsDisposed);
+            Assert.Equal("running", Status());
+
+            Global.Loggedin = false;
+            home.Close();
+            for (int i = 0; i < 20 && Status() == "running"; i++)
+                Thread.Sleep(50);
+            Assert.True(home.IsDisposed);
+            Assert.Equal("terminated", Status());
+        }
+        finally
+        {
+            Global.Loggedin = loggedIn;
+        }
+    }
+
+    [Theory]
+    [InlineData(true, "running", "Disconnect")]
+    [InlineData(true, " running\r\n", "Disconnect")]
+    [InlineData(true, "terminated", "Connect")]
+    [InlineData(true, "", "Connect")]
+    [InlineData(false, "Service unavailable: Connection refused", "ServiceUnavailable")]
+    [InlineData(false, "", "ServiceUnavailable")]
+    [InlineData(true, ErrorCopy.ServiceUnavailableMessage, "ServiceUnavailable")]
+    public void StatusDecidesTheClick(bool ok, string status, string expected) =>
+        Assert.Equal(expected, ConnectClickPolicy.FromStatus(ok, status).ToString());
+
+    [Theory]
+    [InlineData("Service unavailable: Connection refused", true)]
+    [InlineData(ErrorCopy.ServiceUnavailableMessage, true)]
+    [InlineData("running", false)]
+    [InlineData("terminated", false)]
+    [InlineData("AUTH_FAILED", false)]
+    [InlineData("Invalid Command", false)]
+    [InlineData(null, false)]
+    public void UnavailableStateIsOnlyAMissingService(string? raw, bool expected) =>
+        Assert.Equal(expected, ConnectClickPolicy.LooksLikeUnavailableState(raw));
+
+    [Theory]
+    [InlineData(false, false, false, true, true)]
+    [InlineData(true, false, false, true, false)]
+    [InlineData(false, true, false, true, false)]
+    [InlineData(false, false, true, true, false)]
+    [InlineData(false, false, false, false, false)]
+    public void ConnectDialogsWaitForAQuietScreen(bool drawer, bool dialog, bool delete, bool current, bool expected) =>
+        Assert.Equal(expected, ConnectBusyPolicy.ShouldOfferSubscribe(drawer, dialog, delete, current));
+
+    [Theory]
+    [InlineData(true, false, false, true)]
+    [InlineData(false, true, false, true)]
+    [InlineData(true, true, true, false)]
+    [InlineData(false, false, false, false)]
+    public void SwitchPromptsOnlyForAnotherServerWhileUp(bool live, bool busy, bool same, bool expected) =>
+        Assert.Equal(expected, SwitchServerCopy.ShouldPrompt(live, busy, same));
+
+    [Fact]
+    public async Task ClosedPortIsServiceUnavailableAndSilentServiceIsStartFailed()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        Properties.Settings.Default.VpnServiceEndpoint = $"{IPAddress.Loopback}:{((IPEndPoint)probe.LocalEndpoint).Port}";
+        probe.Stop();
+
+        foreach (var call in new Func<Task<(CommandResponse, string)>>[]
+            { () => _vpn.StartVPN(Config("x"), "u", "p"), _vpn.StopVPN, _vpn.Status, _vpn.Statistics, _vpn.ResetProfile })
+        {
+            var (rc, output) = await call();
+            Assert.Equal(CommandResponse.ServiceUnavailable, rc);
+            Assert.Equal(ErrorCopy.ServiceUnavailableMessage, ErrorCopy.HumanizeConnect(output));
+        }
+
+        var silent = new TcpListener(IPAddress.Loopback, 0);
+        silent.Start();
+        Properties.Settings.Default.VpnServiceEndpoint = $"{IPAddress.Loopback}:{((IPEndPoint)silent.LocalEndpoint).Port}";
+        _ = silent.AcceptTcpClientAsync().ContinueWith(t => t.Result.Close());
+        Assert.Equal(CommandResponse.ServiceStartFailed, (await _vpn.Status()).Item1);
+        silent.Stop();
+    }
+}
