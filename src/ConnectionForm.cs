@@ -1038,9 +1038,11 @@ namespace TorroRel
                             return;
                         }
                     }
-                    // Reached only when all three attempts have failed.
+                    // Reached only when all three attempts have failed. The tunnel is down, so a
+                    // later server pick must not prompt or reconnect.
                     OnUi(() =>
                     {
+                        _confirmedConnected = false;
                         ApplyDisconnectedUi();
                         if (Properties.Settings.Default.ShowNotifications)
                             notifyIcon1.ShowBalloonTip(4000, "TorroRel",
