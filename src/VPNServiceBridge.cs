@@ -43,8 +43,18 @@ internal sealed class VPNServiceBridge
         return answer;
     }
 
-    /// <summary>Output "running" or "terminated".</summary>
-    public Task<(CommandResponse, string)> Status() => Send("status");
+    /// <summary>
+    /// Output "running" or "terminated". A Connected tunnel that the service reports terminated,
+    /// or a service that can no longer be reached, becomes Disconnected.
+    /// </summary>
+    public async Task<(CommandResponse, string)> Status()
+    {
+        var answer = await Send("status");
+        if (connectionState == ConnectionState.Connected
+            && (answer.Item1 != CommandResponse.Success || answer.Item2.Trim() == "terminated"))
+            connectionState = ConnectionState.Disconnected;
+        return answer;
+    }
 
     /// <summary>OpenVPN STATISTICS lines joined with CRLF.</summary>
     public Task<(CommandResponse, string)> Statistics() => Send("statistics");

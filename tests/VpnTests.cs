@@ -109,6 +109,7 @@ public sealed class VpnTests : IDisposable
         _service.Drop();
 
         Assert.Equal("terminated", (await _vpn.Status()).Item2);
+        Assert.Equal(ConnectionState.Disconnected, _vpn.connectionState);
         var (rc, _) = await _vpn.StartVPN(config, "a@b.c", "pw");
 
         Assert.Equal(CommandResponse.Success, rc);

@@ -157,12 +157,13 @@ public sealed class VpnServiceStandIn : IDisposable
     /// <summary>
     /// The management interface's greeting, then an OpenVPN status block, so "TUN/TAP read bytes"
     /// is line 3 and "TUN/TAP write bytes" line 4. Counters start at 0 with each tunnel, grow at a
-    /// rate that wavers while it runs, and hold still once it ends.
+    /// rate that wavers while it runs (more written to the tunnel, i.e. downloaded, than read from
+    /// it), and hold still once it ends.
     /// </summary>
     private static string Statistics(double t)
     {
-        long read = (long)(t * 250_000 + 40_000 * Math.Sin(t));
-        long write = (long)(t * 60_000 + 10_000 * Math.Sin(t * 1.7));
+        long read = (long)(t * 60_000 + 10_000 * Math.Sin(t * 1.7));
+        long write = (long)(t * 250_000 + 40_000 * Math.Sin(t));
         return string.Join("\r\n",
             ">INFO:OpenVPN Management Interface Version 5 -- type 'help' for more info",
             "OpenVPN STATISTICS",
