@@ -34,6 +34,7 @@ trap 'kill "${pids[@]}" 2>/dev/null || true' EXIT
 standin() { mono "$@" & pids+=($!); }
 # stand-ins
 standin stubs/Portal/bin/Debug/net48/Portal.exe --port "${PORTAL_PORT:-8765}"
+standin stubs/VpnService/bin/Debug/net48/VpnService.exe --port "${VPN_PORT:-7505}"
 
 if [ -z "${DISPLAY:-}" ]; then
     xvfb-run -a mono "$exe" "$@"
