@@ -35,7 +35,7 @@ internal sealed class AppleSsoButton : Button
         base.Dispose(disposing);
     }
 
-    protected override void OnPaintBackground(PaintEventArgs e) => ChromeBackdrop.Fill(e.Graphics, this);
+    protected override void OnPaintBackground(PaintEventArgs e) => MenuChrome.FillBehind(e.Graphics, this);
 
     protected override void OnPaint(PaintEventArgs e)
     {
@@ -46,7 +46,7 @@ internal sealed class AppleSsoButton : Button
 
             var g = e.Graphics;
             // Mono does not call OnPaintBackground for a button, so the backdrop is laid here too.
-            ChromeBackdrop.Fill(g, this);
+            MenuChrome.FillBehind(g, this);
             UiTheme.EnableQuality(g);
             g.PixelOffsetMode = PixelOffsetMode.HighQuality;
             using (var path = UiTheme.RoundedRect(new Rectangle(0, 0, Width - 1, Height - 1), UiTheme.ButtonCorner(Height)))

@@ -19,7 +19,7 @@ internal class GoldButton : Button
         UseVisualStyleBackColor = false;
     }
 
-    protected override void OnPaintBackground(PaintEventArgs e) => ChromeBackdrop.Fill(e.Graphics, this);
+    protected override void OnPaintBackground(PaintEventArgs e) => MenuChrome.FillBehind(e.Graphics, this);
 
     protected override void OnPaint(PaintEventArgs e)
     {
@@ -30,7 +30,7 @@ internal class GoldButton : Button
 
             var g = e.Graphics;
             // Mono does not call OnPaintBackground for a button, so the backdrop is laid here too.
-            ChromeBackdrop.Fill(g, this);
+            MenuChrome.FillBehind(g, this);
             UiTheme.EnableQuality(g);
             g.PixelOffsetMode = PixelOffsetMode.HighQuality;
             var pill = new Rectangle(0, 0, Width - 1, Height - 1);

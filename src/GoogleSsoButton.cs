@@ -22,7 +22,7 @@ internal sealed class GoogleSsoButton : Button
         Text = SsoButtonCopy.GoogleSignIn;
     }
 
-    protected override void OnPaintBackground(PaintEventArgs e) => ChromeBackdrop.Fill(e.Graphics, this);
+    protected override void OnPaintBackground(PaintEventArgs e) => MenuChrome.FillBehind(e.Graphics, this);
 
     protected override void OnPaint(PaintEventArgs e)
     {
@@ -33,7 +33,7 @@ internal sealed class GoogleSsoButton : Button
 
             var g = e.Graphics;
             // Mono does not call OnPaintBackground for a button, so the backdrop is laid here too.
-            ChromeBackdrop.Fill(g, this);
+            MenuChrome.FillBehind(g, this);
             UiTheme.EnableQuality(g);
             g.PixelOffsetMode = PixelOffsetMode.HighQuality;
             using (var path = UiTheme.RoundedRect(new Rectangle(0, 0, Width - 1, Height - 1), UiTheme.ButtonCorner(Height)))

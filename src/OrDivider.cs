@@ -16,7 +16,7 @@ internal sealed class OrDivider : Control
         TabStop = false;
     }
 
-    protected override void OnPaintBackground(PaintEventArgs e) => ChromeBackdrop.Fill(e.Graphics, this);
+    protected override void OnPaintBackground(PaintEventArgs e) => MenuChrome.FillBehind(e.Graphics, this);
 
     protected override void OnPaint(PaintEventArgs e)
     {

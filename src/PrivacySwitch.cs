@@ -57,7 +57,7 @@ internal sealed class PrivacySwitch : Control
         base.OnClick(e);
     }
 
-    protected override void OnPaintBackground(PaintEventArgs e) => ChromeBackdrop.Fill(e.Graphics, this);
+    protected override void OnPaintBackground(PaintEventArgs e) => MenuChrome.FillBehind(e.Graphics, this);
 
     protected override void OnPaint(PaintEventArgs e)
     {

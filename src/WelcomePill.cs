@@ -37,7 +37,7 @@ internal sealed class WelcomePill : Button
         }
     }
 
-    protected override void OnPaintBackground(PaintEventArgs e) => ChromeBackdrop.Fill(e.Graphics, this);
+    protected override void OnPaintBackground(PaintEventArgs e) => MenuChrome.FillBehind(e.Graphics, this);
 
     protected override void OnPaint(PaintEventArgs e)
     {
@@ -48,7 +48,7 @@ internal sealed class WelcomePill : Button
 
             var g = e.Graphics;
             // Mono does not call OnPaintBackground for a button, so the backdrop is laid here too.
-            ChromeBackdrop.Fill(g, this);
+            MenuChrome.FillBehind(g, this);
             UiTheme.EnableQuality(g);
             g.PixelOffsetMode = PixelOffsetMode.HighQuality;
             int radius = UiTheme.ButtonCorner(Height);

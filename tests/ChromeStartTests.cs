@@ -129,7 +129,7 @@ public class ChromeStartTests
         using var driver = new Timer { Interval = 50 };
         driver.Tick += (_, _) =>
         {
-            var dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f != owner && f.Visible);
+            var dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Modal && f.Visible);
             if (dialog is null)
             {
                 return;
