@@ -1074,7 +1074,7 @@ namespace TorroRel
         /// </summary>
         private async Task CheckForUpdates()
         {
-            string url = "https://portal.example/software/windows-version.json";
+            string url = Global.PortalPage("software/windows-version.json");
             // One client per check, disposed when the method returns.
             using var client = new HttpClient();
             try {

@@ -203,12 +203,29 @@ public sealed class PortalTests : IDisposable
     }
 
     [Fact]
-    public void UpdateCheckFailsSilently()
+    public void UpdateCheckAsksForANewerVersionAndFailsSilently()
     {
-        var login = ShowLogin();
+        var software = ((PortalData)typeof(PortalStandIn).GetField("_data", Any)!.GetValue(_portal)!).Software;
+        software.LatestVersion = "99.0";
+        var asked = new List<string>();
+        using var driver = new System.Windows.Forms.Timer { Interval = 50 };
+        driver.Tick += (_, _) =>
+        {
+            if (Application.OpenForms.Cast<Form>().FirstOrDefault(f => f is not Login && f.Visible) is not { } dialog)
+                return;
+            asked.Add(string.Join("|", All(dialog).Select(c => c.Text)));
+            All(dialog).OfType<Button>().Single(b => b.Text == "No").PerformClick();
+        };
+        driver.Start();
+        var login = ShowLogin(); // its Load runs the check
+        Until(() => asked.Count == 1);
+        Assert.Contains("A new version of TorroRel is available", asked[0]);
+
+        software.LatestVersion = "not a version";
         var check = Start(login, "CheckForUpdates");
         Until(() => check.IsCompleted, 30);
         Assert.Null(check.Exception);
+        Assert.Single(asked);
     }
 
     // --- rules ---------------------------------------------------------------------------
@@ -281,6 +298,8 @@ public sealed class PortalTests : IDisposable
             (Field<TextBox>(login, "txtUsername").Text, Field<TextBox>(login, "txtPassword").Text) = (fields[0], fields[1]);
         return (Task)typeof(Login).GetMethod(method, Any)!.Invoke(login, null)!;
     }
+
+    static IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(All).Prepend(c);
 
     static T Field<T>(Login login, string name) => (T)typeof(Login).GetField(name, Any)!.GetValue(login)!;
 

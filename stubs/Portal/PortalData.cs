@@ -35,12 +35,20 @@ public sealed class ServerEntry
     public string Base64Data { get; set; } = "";
 }
 
+/// <summary>The published app version the update check reads; a relative DownloadUrl is under the portal root.</summary>
+public sealed class SoftwareVersion
+{
+    public string LatestVersion { get; set; } = "1.0.0.0";
+    public string DownloadUrl { get; set; } = "";
+}
+
 /// <summary>The contents of portal-data.json.</summary>
 public sealed class PortalData
 {
     public List<Account> Accounts { get; set; } = new();
     public List<string> Coupons { get; set; } = new();
     public List<ServerEntry> Servers { get; set; } = new();
+    public SoftwareVersion Software { get; set; } = new();
 
     public static PortalData Load(string path) =>
         JsonSerializer.Deserialize<PortalData>(File.ReadAllText(path), new JsonSerializerOptions { PropertyNameCaseInsensitive = true })

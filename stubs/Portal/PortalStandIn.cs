@@ -141,6 +141,8 @@ public sealed class PortalStandIn : IDisposable
                 return Page("Cancel plan", holder is null
                     ? "No account is signed in here. Open this page from the app while signed in."
                     : $"The plan of {holder.Email} is {holder.Status}. This stand-in takes and cancels no payment. Close this view to go back.");
+            case "software/windows-version.json":
+                return Json(200, new { _data.Software.LatestVersion, DownloadUrl = new Uri(new Uri(Root), _data.Software.DownloadUrl).AbsoluteUri });
             case "stub/checkout-paid": return CheckoutPaid(r);
             case "stub/provider-signin": return ProviderSignIn(r);
             case "stub/delete-confirm": return DeleteConfirm(r);
