@@ -150,6 +150,9 @@ namespace TorroRel
             LocalVpnProfile.RemoveLeftoverOutboundBlock();
             // FirstPainted fires once, from whichever comes first: Shown or the first OnPaint.
             Shown += (_, _) => NotifyFirstPainted();
+            // The home opens with focus on the power button, not in the search box: a focused
+            // TextBox hides its placeholder, so "Search Location" would not show.
+            Shown += (_, _) => ActiveControl = _power;
         }
 
         /// <summary>

@@ -458,8 +458,9 @@ internal sealed class DarkComboBox : ComboBox
     protected override void WndProc(ref Message m)
     {
         // The non-client paint is swallowed so the system 3D border is never drawn; the frame
-        // below stands in for it.
-        if (m.Msg == WmNcPaint)
+        // below stands in for it. Only on Windows: under Mono a swallowed WM_NCPAINT stops every
+        // later WM_PAINT, so a new selection never showed.
+        if (m.Msg == WmNcPaint && Environment.OSVersion.Platform == PlatformID.Win32NT)
         {
             // Suppress the system 3D border — we paint a flat navy frame after the native paint.
             m.Result = IntPtr.Zero;
