@@ -211,7 +211,7 @@ public sealed class PortalTests : IDisposable
         using var driver = new System.Windows.Forms.Timer { Interval = 50 };
         driver.Tick += (_, _) =>
         {
-            if (Application.OpenForms.Cast<Form>().FirstOrDefault(f => f is not Login && f.Visible) is not { } dialog)
+            if (Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Modal && f.Visible) is not { } dialog)
                 return;
             asked.Add(string.Join("|", All(dialog).Select(c => c.Text)));
             All(dialog).OfType<Button>().Single(b => b.Text == "No").PerformClick();
