@@ -97,6 +97,9 @@ public class ChromeStartTests
             using var login = new Login(false, false);
             login.Show();
             Assert.True(Pump(() => SplashGone(login) && login.Controls["pnlSignIn"] is { Visible: true }));
+            // The update check at Load is the one call expected before the click.
+            Assert.True(Pump(portal.Pending));
+            portal.AcceptTcpClient().Close();
             var panel = login.Controls["pnlSignIn"]!;
             panel.Controls.Find("txtUsername", true)[0].Text = "";
             panel.Controls.Find("txtPassword", true)[0].Text = "  ";
