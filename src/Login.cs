@@ -661,6 +661,12 @@ namespace TorroRel
                 return;
             }
             SetSignInHelpVisible(false);
+            // The guide's Customise page saves the switches on the portal for the saved account,
+            // so saved credentials seed Global before it opens (EnsureSignIn seeds them later).
+            if (string.IsNullOrEmpty(Global.username) && _credentialManager.RetrieveCredentials() is { } saved) {
+                Global.username = saved.username;
+                Global.password = saved.password;
+            }
             _firstRun = new FirstRunForm {
                 BackColor = UiTheme.Navy
             };

@@ -58,6 +58,11 @@ public sealed class HomeTests : IDisposable
         Assert.Equal("0 Bytes", Named(home, "lblUp").Text);
         Assert.Equal(new[] { "Australia", "Melbourne", "Sydney", "United Kingdom", "United States" }, Rows(home));
         Assert.True(Row(home, "Sydney").State.HasFlag(AccessibleStates.Selected));
+
+        // Shown, the home does not start in the search box, so its cue is visible.
+        home.Show();
+        Assert.Same(Only<ConnectPowerButton>(home), home.ActiveControl);
+        Assert.True(Named(home, "txtSearch").Controls.OfType<Label>().Single().Visible);
     }
 
     [Fact]

@@ -169,7 +169,13 @@ public sealed class PortalTests : IDisposable
     [Fact]
     public void PrivacyPreferencesAreSavedOnThePortalAndPulledBack()
     {
-        (Global.username, Global.password) = ("unpaid@example.test", "unpaid-pass-1");
+        // The first-run guide on a PC with a saved account saves the Customise switches for it.
+        new CredentialManager().SaveCredentials("unpaid@example.test", "unpaid-pass-1");
+        Properties.Settings.Default.AcceptedPrivacy = false;
+        var login = new Login(false, true);
+        _forms.Add(login);
+        login.Show();
+        Until(() => login.Controls.OfType<FirstRunForm>().Any());
         Assert.True(Wait(PortalClient.SyncPrivacyPrefsAsync(true, false)));
         Properties.Settings.Default.MarketingEmails = false;
         Properties.Settings.Default.AppAnalytics = true;
