@@ -41,7 +41,7 @@ public sealed class VpnTests : IDisposable
     }
 
     [Fact]
-    public async Task ConnectStartsTheServersConfigAndTheCountersGrow()
+    public void ConnectStartsTheServersConfigAndTheCountersGrow() => Run(async () =>
     {
         var server = new Server { Id = 7, Name = "Sydney", Base64Data = Convert.ToBase64String(Encoding.UTF8.GetBytes(Config("syd.example"))) };
         Assert.Equal(ConnectClickAction.Connect, await ClickAction());
@@ -54,10 +54,10 @@ public sealed class VpnTests : IDisposable
         await Task.Delay(600);
         var (read2, write2) = await Counters();
         Assert.True(read2 > read1 && write2 > write1);
-    }
+    });
 
     [Fact]
-    public async Task SecondClickDisconnects()
+    public void SecondClickDisconnects() => Run(async () =>
     {
         await _vpn.StartVPN(Config("syd.example"), "a@b.c", "pw");
         Assert.Equal(ConnectClickAction.Disconnect, await ClickAction());
@@ -66,12 +66,12 @@ public sealed class VpnTests : IDisposable
 
         Assert.Equal(ConnectionState.Disconnected, _vpn.connectionState);
         Assert.Equal(ConnectClickAction.Connect, await ClickAction());
-    }
+    });
 
     [Theory]
     [InlineData("client\ndev tun\n", "pw", null)]
     [InlineData("client\nremote syd.example 1194\n", "", "rejected the sign-in")]
-    public async Task RefusedStartShowsErrorCopysTextAndStaysDisconnected(string config, string password, string? expected)
+    public void RefusedStartShowsErrorCopysTextAndStaysDisconnected(string config, string password, string? expected) => Run(async () =>
     {
         var (rc, result) = await _vpn.StartVPN(config, "a@b.c", password);
 
@@ -82,10 +82,10 @@ public sealed class VpnTests : IDisposable
         Assert.Equal(ConnectionState.Disconnected, _vpn.connectionState);
         Assert.Contains(expected ?? ErrorCopy.HumanizeConnect("", !TapAdapter.IsPresent()), text);
         Assert.Equal(ConnectClickAction.Connect, await ClickAction());
-    }
+    });
 
     [Fact]
-    public async Task SwitchingServerStopsTheTunnelAndConnectsTheNewOne()
+    public void SwitchingServerStopsTheTunnelAndConnectsTheNewOne() => Run(async () =>
     {
         await _vpn.StartVPN(Config("syd.example"), "a@b.c", "pw");
         Assert.True(SwitchServerCopy.ShouldPrompt(_vpn.connectionState == ConnectionState.Connected, false, false));
@@ -99,10 +99,10 @@ public sealed class VpnTests : IDisposable
 
         Assert.Equal(CommandResponse.Success, rc);
         Assert.Equal("running", (await _vpn.Status()).Item2);
-    }
+    });
 
     [Fact]
-    public async Task DroppedTunnelIsSeenAndTheReconnectStartRestoresIt()
+    public void DroppedTunnelIsSeenAndTheReconnectStartRestoresIt() => Run(async () =>
     {
         string config = Config("syd.example");
         await _vpn.StartVPN(config, "a@b.c", "pw");
@@ -117,10 +117,10 @@ public sealed class VpnTests : IDisposable
         _service.Dispose();
         Assert.Equal(CommandResponse.ServiceUnavailable, (await _vpn.StartVPN(config, "a@b.c", "pw")).Item1);
         Assert.Equal(ConnectionState.Disconnected, _vpn.connectionState);
-    }
+    });
 
     [Fact]
-    public async Task ResetProfileForgetsTheTunnelAndTheCachedList()
+    public void ResetProfileForgetsTheTunnelAndTheCachedList() => Run(async () =>
     {
         string path = Global.ServersCachePath;
         byte[]? kept = File.Exists(path) ? File.ReadAllBytes(path) : null;
@@ -143,7 +143,7 @@ public sealed class VpnTests : IDisposable
             if (kept is not null)
                 File.WriteAllBytes(path, kept);
         }
-    }
+    });
 
     [Fact]
     public void ClosingHidesToTrayWhileSignedInAndStopsTheTunnelOtherwise()
@@ -214,7 +214,7 @@ public sealed class VpnTests : IDisposable
         Assert.Equal(expected, SwitchServerCopy.ShouldPrompt(live, busy, same));
 
     [Fact]
-    public async Task ClosedPortIsServiceUnavailableAndSilentServiceIsStartFailed()
+    public void ClosedPortIsServiceUnavailableAndSilentServiceIsStartFailed() => Run(async () =>
     {
         var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();
@@ -235,5 +235,11 @@ public sealed class VpnTests : IDisposable
         _ = silent.AcceptTcpClientAsync().ContinueWith(t => t.Result.Close());
         Assert.Equal(CommandResponse.ServiceStartFailed, (await _vpn.Status()).Item1);
         silent.Stop();
-    }
+    });
+
+    /// <summary>
+    /// Runs an async test off the test thread and waits: the bridge's awaits then never move the
+    /// later tests, which pump WinForms messages, onto another thread.
+    /// </summary>
+    static void Run(Func<Task> test) => Task.Run(test).GetAwaiter().GetResult();
 }
