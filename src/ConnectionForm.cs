@@ -346,10 +346,30 @@ namespace TorroRel
             Form shell = Shell();
             shell.ShowInTaskbar = true;
             shell.Show();
+            // Mono recreates the window tree when ShowInTaskbar changes and stacks each level's
+            // new child windows in reverse, so the home came back hidden under the sign-in chrome.
+            if (Type.GetType("Mono.Runtime") is not null)
+                RestackChildren(shell);
             shell.WindowState = FormWindowState.Normal;
             shell.Activate();
             if (SlidingIn)
                 PlaceConnectVeil();
+        }
+
+        /// <summary>
+        /// Puts every level's child windows back in Controls order through Mono's own
+        /// UpdateChildrenZOrder; does nothing where that method is missing.
+        /// </summary>
+        private static void RestackChildren(Control parent)
+        {
+            try
+            {
+                typeof(Control).GetMethod("UpdateChildrenZOrder", System.Reflection.BindingFlags.Instance
+                    | System.Reflection.BindingFlags.NonPublic)?.Invoke(parent, null);
+            }
+            catch { }
+            foreach (Control child in parent.Controls)
+                RestackChildren(child);
         }
 
         /// <summary>
@@ -387,6 +407,9 @@ namespace TorroRel
                     // Auto reconnect is suppressed first so the stop is not read as a drop.
                     SuppressAutoReconnect();
                     vpn.StopVPN();
+                    // Leaves the tray now; under Mono a tray icon left to the finalizer crashes
+                    // the exiting process.
+                    notifyIcon1.Visible = false;
                 }
                 else
                 {
@@ -1754,6 +1777,15 @@ namespace TorroRel
         {
             SuppressAutoReconnect();
             _allowClose = true;
+            // Mono closes each open form right after its FormClosing, the sign-in shell before
+            // this one, and the exit prompt then returns unanswered; there this form closes (and
+            // asks) first.
+            if (!TopLevel && IsHandleCreated && Type.GetType("Mono.Runtime") is not null)
+            {
+                Close();
+                if (!IsDisposed)
+                    return;
+            }
             Application.Exit();
         }
 

@@ -507,6 +507,19 @@ namespace TorroRel
             content.Controls.Add(signUpRow);
         }
 
+        /// <summary>
+        /// Enter reaches the Log In button (AcceptButton) only from inside the sign-in panel; from
+        /// the home screen, a portal view or the success pane laid over it, the key goes on to the
+        /// focused control.
+        /// </summary>
+        protected override bool ProcessDialogKey(Keys keyData)
+        {
+            if (keyData == Keys.Enter && Controls["pnlSignIn"] is { ContainsFocus: false }) {
+                return false;
+            }
+            return base.ProcessDialogKey(keyData);
+        }
+
         private async void button1_Click(object? sender, EventArgs e)
         {
             await TrySignInAsync();
@@ -822,6 +835,10 @@ namespace TorroRel
                     if (outcome == SubscribeOutcome.Succeeded) {
                         Global.Loggedin = true;
                         PresentSignupSuccess();
+                    }
+                    else {
+                        // Back at sign-in logged out: a later sign-up must not reuse this account's token.
+                        Global.ClearSession();
                     }
                     return;
                 }

@@ -54,6 +54,14 @@ internal sealed class SignupSuccessPane : Form
             TextAlign = ContentAlignment.MiddleCenter,
         };
         _page.Controls.Add(_title);
+        // Mono draws no line that does not fit whole, and its stand-in for Segoe UI is wider and
+        // taller: there the title steps down until it fits its box.
+        while (Type.GetType("Mono.Runtime") is not null && _title.Font.Size > 8f
+            && TextRenderer.MeasureText(_title.Text, _title.Font) is var size
+            && (size.Width > _title.Width || size.Height > _title.Height))
+        {
+            _title.Font = UiTheme.HeadingSemi(_title.Font.Size - 1f);
+        }
 
         _body = new Label
         {

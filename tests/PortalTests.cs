@@ -74,7 +74,7 @@ public sealed class PortalTests : IDisposable
         Assert.Equal("Subscribe", OpenView(unpaid).Text);
         OpenView(unpaid).Close();
         Until(() => attempt.IsCompleted);
-        Assert.False(Global.Loggedin);
+        Assert.Equal((false, ""), (Global.Loggedin, Global.PortalToken));
         Assert.Null(Home(unpaid));
 
         var unknown = Start(unpaid, "TrySignInAsync", "nobody@example.test", "x");
@@ -103,6 +103,19 @@ public sealed class PortalTests : IDisposable
         var closed = SsoFlow.AuthenticateAsync(login, SsoIntent.Signup, apple: false);
         OpenView(login).Close();
         Assert.Equal(SsoFinish.Cancelled, Wait(closed));
+    }
+
+    [Fact]
+    public void EnterOnTheHomeScreenStartsNoNewSignIn()
+    {
+        var login = ShowLogin();
+        var apple = (Task)typeof(Login).GetMethod("SignInWithProvider", Any)!.Invoke(login, new object[] { true })!;
+        Navigate(login, "sso_return.php?embed=1#id_token=" + Jwt("apple.paid.0001", Paid, "any"));
+        Wait(apple);
+        Home(login)!.Show(); // as the shell presents it
+        var enter = typeof(Login).GetMethod("ProcessDialogKey", Any)!;
+        Assert.False((bool)enter.Invoke(login, new object[] { Keys.Enter })!);
+        Assert.Equal(("Log In", "apple.paid.0001"), (Field<Button>(login, "button1").Text, Global.AppleUserId));
     }
 
     [Fact]
