@@ -150,7 +150,9 @@ public sealed class VpnTests : IDisposable
     {
         // Blocking waits off the UI thread: the form's WinForms context is not pumped here.
         string Status() => Task.Run(() => _vpn.Status()).Result.Item2;
-        bool loggedIn = Global.Loggedin;
+        bool loggedIn = Global.Loggedin, alerts = Properties.Settings.Default.ShowNotifications;
+        // No tray balloon: Mono keeps it up as an open form that later tests would take for theirs.
+        Properties.Settings.Default.ShowNotifications = false;
         Task.Run(() => _vpn.StartVPN(Config("syd.example"), "a@b.c", "pw")).Wait();
         using var home = new ConnectionForm();
         try
@@ -171,6 +173,7 @@ public sealed class VpnTests : IDisposable
         finally
         {
             Global.Loggedin = loggedIn;
+            Properties.Settings.Default.ShowNotifications = alerts;
         }
     }
 
