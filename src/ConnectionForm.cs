@@ -407,9 +407,6 @@ namespace TorroRel
                     // Auto reconnect is suppressed first so the stop is not read as a drop.
                     SuppressAutoReconnect();
                     vpn.StopVPN();
-                    // Leaves the tray now; under Mono a tray icon left to the finalizer crashes
-                    // the exiting process.
-                    notifyIcon1.Visible = false;
                 }
                 else
                 {
@@ -1208,6 +1205,9 @@ namespace TorroRel
         private void ConnectionForm_FormClosed(object? sender, FormClosedEventArgs e)
         {
             DisposeConnectVeil();
+            // Every close leaves the tray, a sign-out's as well as Quit's: under Mono the closed
+            // home is not disposed, and a tray icon left to the finalizer hangs the exiting process.
+            notifyIcon1.Visible = false;
             if (Global.Loggedin && TopLevel)
                 Application.ExitThread();
         }

@@ -20,9 +20,7 @@ internal static class ExternalBrowser
             // after the shell launch.
             if (StartupPaint.SuppressesWaitCursor)
                 StartupLayered.QuietCursor(owner);
-            // UseShellExecute is needed for a URL to open in the default browser; without it
-            // Process.Start treats the string as a program path.
-            Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
+            Process.Start(StartInfo(url));
             if (StartupPaint.SuppressesWaitCursor)
                 StartupLayered.QuietCursor(owner);
         }
@@ -33,6 +31,16 @@ internal static class ExternalBrowser
             NativeOsDialog.Error(owner, "TorroRel", "Couldn't open your browser. " + ex.Message);
         }
     }
+
+    /// <summary>
+    /// The start that opens url in the default browser. On Windows UseShellExecute is needed, or
+    /// Process.Start treats the string as a program path; Mono's shell launch never runs a
+    /// handler, so under Mono xdg-open is started with the URL.
+    /// </summary>
+    internal static ProcessStartInfo StartInfo(string url) =>
+        Type.GetType("Mono.Runtime") is not null
+            ? new ProcessStartInfo("xdg-open", "\"" + url + "\"") { UseShellExecute = false }
+            : new ProcessStartInfo(url) { UseShellExecute = true };
 
     /// <summary>
     /// pathAndQuery is relative; Global.BrowserPortalUrl builds the full address.

@@ -1120,11 +1120,7 @@ namespace TorroRel
                 if (currentVersion < latestVersion) {
                     if (NativeOsDialog.Confirm(this, "Update available",
                         "A new version of TorroRel is available. Open the download now?")) {
-                        var psi = new System.Diagnostics.ProcessStartInfo {
-                            FileName = downloadUri.AbsoluteUri,
-                            UseShellExecute = true
-                        };
-                        System.Diagnostics.Process.Start(psi);
+                        System.Diagnostics.Process.Start(ExternalBrowser.StartInfo(downloadUri.AbsoluteUri));
                     }
                 }
             } catch {

@@ -57,6 +57,7 @@ internal static class NativeShare
         if (TryShowShareUi(owner, title, text, url))
             return true;
 
+        ShowCopyLinkFallback(owner, url);
         return false;
     }
 

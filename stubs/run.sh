@@ -36,6 +36,8 @@ standin() { mono "$@" & pids+=($!); }
 standin stubs/Portal/bin/Debug/net48/Portal.exe --port "${PORTAL_PORT:-8765}"
 standin stubs/VpnService/bin/Debug/net48/VpnService.exe --port "${VPN_PORT:-7505}"
 
+# The browser stand-in answers the app's xdg-open.
+export PATH="$root/stubs/Browser:$PATH"
 if [ -z "${DISPLAY:-}" ]; then
     xvfb-run -a mono "$exe" "$@"
 else

@@ -289,6 +289,24 @@ public sealed class HomeTests : IDisposable
         Assert.Empty(shell.Controls.OfType<ConnectDimmer>());
     }
 
+    [Fact]
+    public void ShareWithoutAShareSheetOffersToCopyTheLinkAndCloseLeavesTheClipboard()
+    {
+        using var shell = Shell(out ConnectionForm home);
+        const string url = "http://127.0.0.1:9/signup.php?invite=ANN2024";
+        foreach (var (button, clipboard) in new[] { ("Close", "before"), ("Copy link", url) })
+        {
+            Clipboard.SetText("before");
+            using var driver = new System.Windows.Forms.Timer { Interval = 50 };
+            driver.Tick += (_, _) => Application.OpenForms.Cast<Form>().Where(f => f.Modal)
+                .SelectMany(All).OfType<Button>().FirstOrDefault(b => b.Text == button)?.PerformClick();
+            driver.Start();
+
+            Assert.False(NativeShare.TryShare(home, "TorroRel", ShareCopy.ShareMessage("ANN2024", url), url));
+            Assert.Equal(clipboard, Clipboard.GetText());
+        }
+    }
+
     /// <summary>
     /// A home screen as ConnectionForm_Load leaves it once the portal has sent the servers. The
     /// test stands in for the portal, so Load itself is unhooked and its list steps run here.

@@ -69,11 +69,11 @@ public sealed class VpnTests : IDisposable
     });
 
     [Theory]
-    [InlineData("client\ndev tun\n", "pw", null)]
+    [InlineData("client\ndev tun\n", "a@b.c", null)]
     [InlineData("client\nremote syd.example 1194\n", "", "rejected the sign-in")]
-    public void RefusedStartShowsErrorCopysTextAndStaysDisconnected(string config, string password, string? expected) => Run(async () =>
+    public void RefusedStartShowsErrorCopysTextAndStaysDisconnected(string config, string username, string? expected) => Run(async () =>
     {
-        var (rc, result) = await _vpn.StartVPN(config, "a@b.c", password);
+        var (rc, result) = await _vpn.StartVPN(config, username, "");
 
         // As ConnectSelectedServerAsync words it.
         string text = ErrorCopy.HumanizeConnect(string.IsNullOrWhiteSpace(result) ? ErrorCopy.ServiceUnavailable(null) : result,

@@ -1,7 +1,8 @@
 // Stand-in for the app's Windows VPN service (the privileged service that runs the OpenVPN
-// tunnel), which this machine cannot have. It runs no tunnel: it listens on 127.0.0.1, checks each
-// start's config and credentials, and keeps the tunnel's state and growing byte counters, answering
-// as shared/standins.md describes. The test-only command "drop" ends the tunnel as if the server
+// tunnel), which this machine cannot have. It runs no tunnel: it listens on 127.0.0.1, checks that
+// each start has an OpenVPN client config and names a username (the password may be empty: Apple
+// and Google sessions hold none; no username is AUTH_FAILED), and keeps the tunnel's state and
+// growing byte counters, answering as shared/standins.md describes. The test-only command "drop" ends the tunnel as if the server
 // went away.
 using System;
 using System.Diagnostics;
@@ -118,7 +119,7 @@ public sealed class VpnServiceStandIn : IDisposable
                     string? error = ConfigError(config);
                     if (error is not null)
                         return (false, error);
-                    if (string.IsNullOrEmpty(username) || string.IsNullOrEmpty(password))
+                    if (string.IsNullOrEmpty(username))
                         return (false, "AUTH_FAILED");
                     _running = true;
                     _tunnel.Restart();
