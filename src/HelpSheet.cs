@@ -184,14 +184,7 @@ internal sealed class HelpSheet : Control
     private void AddRow(string text, Image icon, EventHandler onClick)
     {
         var row = new MenuRow { Dock = DockStyle.Top, Height = RowHeight, Name = "helpRow" + text.Replace(" ", "") };
-        var glyph = new PictureBox
-        {
-            Image = icon,
-            Dock = DockStyle.Left,
-            Width = MenuIcons.TileSize,
-            SizeMode = PictureBoxSizeMode.CenterImage,
-            BackColor = Color.Transparent,
-        };
+        var glyph = MenuGlyph.Create(icon);
         var label = new Label
         {
             Text = text,
