@@ -674,7 +674,8 @@ namespace TorroRel
         /// Stops the tunnel, waits for the service to leave "running", then connects to
         /// SelectedServer, all under one hold of _connectGate so a Connect click cannot interleave.
         /// SuppressAutoReconnect comes first so the stop is not read as a drop. _userStoppedVpn is
-        /// cleared again just before the new connect.
+        /// cleared again just before the new connect. A failure leaves the screen disconnected,
+        /// polling on and the error shown, as a failed Connect click does.
         /// </summary>
         private async Task SwitchServerSerializedAsync()
         {
@@ -690,6 +691,11 @@ namespace TorroRel
                 ApplyDisconnectedUi();
                 _userStoppedVpn = false;
                 await ConnectSelectedServerAsync(alreadyLocked: true);
+            }
+            catch (Exception ex)
+            {
+                ApplyDisconnectedUi();
+                NativeOsDialog.Error(this, "TorroRel", ErrorCopy.HumanizeConnect(ex.Message));
             }
             finally
             {
@@ -820,6 +826,7 @@ namespace TorroRel
         /// </summary>
         private async void btnConnect_Click(object sender, EventArgs e)
         {
+            bool ownsClick = false;
             try
             {
                 if (_connectClickBusy)
@@ -830,7 +837,7 @@ namespace TorroRel
                         ApplyConnectingUi(_reconnectInProgress ? "Reconnecting…" : "Connecting…");
                     return;
                 }
-                _connectClickBusy = true;
+                _connectClickBusy = ownsClick = true;
 
                 if (_handshakeInProgress)
                 {
@@ -885,7 +892,8 @@ namespace TorroRel
             }
             finally
             {
-                _connectClickBusy = false;
+                if (ownsClick)
+                    _connectClickBusy = false;
             }
         }
 
@@ -979,10 +987,10 @@ namespace TorroRel
                             ErrorCopy.HumanizeConnect(string.IsNullOrWhiteSpace(result) ? ErrorCopy.ServiceUnavailable(null) : result,
                                 !TapAdapter.IsPresent()));
                 }
-                timer1.Enabled = true;
             }
             finally
             {
+                timer1.Enabled = true;
                 BusyWait.Hide(this);
                 _handshakeInProgress = false;
                 if (!alreadyLocked)

@@ -34,7 +34,6 @@ internal class CredentialManager
             PersistanceType = PersistanceType.LocalComputer
         };
         cred.Delete();
-        cred.Save();
     }
 
     public (string username, string password)? RetrieveCredentials()

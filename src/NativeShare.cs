@@ -28,6 +28,16 @@ internal static class NativeShare
         new("A5CAEE9B-8708-49D1-8D36-67D25A8DA00C");
 
     /// <summary>
+    /// The interop interface is not a COM class: it comes from the WinRT activation factory of
+    /// DataTransferManager.
+    /// </summary>
+    [DllImport("combase.dll", PreserveSig = false)]
+    private static extern void RoGetActivationFactory(
+        [MarshalAs(UnmanagedType.HString)] string activatableClassId,
+        [In] ref Guid iid,
+        [MarshalAs(UnmanagedType.IUnknown)] out object factory);
+
+    /// <summary>
     /// The last manager and handler are kept so the next share can detach them first.
     /// </summary>
     private static object? _manager;
@@ -71,12 +81,11 @@ internal static class NativeShare
             if (hwnd == IntPtr.Zero)
                 return false;
 
-            var managerType = Type.GetTypeFromCLSID(
-                new Guid("A5CAEE9B-8708-49D1-8D36-67D25A8DA00C"));
-            if (managerType == null)
-                return TryWinRtFactory(hwnd, title, text, url);
+            var interopIid = typeof(IDataTransferManagerInterop).GUID;
+            RoGetActivationFactory("Windows.ApplicationModel.DataTransfer.DataTransferManager",
+                ref interopIid, out var factory);
 
-            var interop = Activator.CreateInstance(managerType) as IDataTransferManagerInterop;
+            var interop = factory as IDataTransferManagerInterop;
             if (interop == null)
                 return TryWinRtFactory(hwnd, title, text, url);
 

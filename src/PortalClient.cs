@@ -613,8 +613,9 @@ namespace TorroRel
         }
 
         /// <summary>
-        /// Unlike ReadText, these keys match case-sensitively. A value of "true" is skipped. With
-        /// no match the current Global.ReferralCode is returned, so callers keep the previous code.
+        /// Unlike ReadText, these keys match case-sensitively. A value of "true" and a value that
+        /// is not a string (a numeric error code) are skipped. With no match the current
+        /// Global.ReferralCode is returned, so callers keep the previous code.
         /// </summary>
         static string ReadReferral(JsonElement root)
         {
@@ -622,7 +623,7 @@ namespace TorroRel
             {
                 if (root.TryGetProperty(key, out var el))
                 {
-                    var v = el.GetString();
+                    var v = el.ValueKind == JsonValueKind.String ? el.GetString() : null;
                     if (!string.IsNullOrWhiteSpace(v) && !v.Equals("true", StringComparison.OrdinalIgnoreCase))
                         return v;
                 }

@@ -249,6 +249,27 @@ public sealed class PortalTests : IDisposable
 
     // --- rules ---------------------------------------------------------------------------
 
+    [Fact]
+    public void LogInReplyWithANumericCodeIsStillAWrongPassword()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var root = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/";
+        probe.Stop();
+        using var portal = new HttpListener { Prefixes = { root } };
+        portal.Start();
+        _ = portal.GetContextAsync().ContinueWith(t =>
+        {
+            var body = System.Text.Encoding.UTF8.GetBytes("{\"success\":false,\"error\":\"invalid_credentials\",\"code\":401}");
+            t.Result.Response.StatusCode = 401;
+            t.Result.Response.OutputStream.Write(body, 0, body.Length);
+            t.Result.Response.Close();
+        });
+        Properties.Settings.Default.PortalRoot = root;
+
+        Assert.Equal("Wrong email or password", Wait(PortalClient.CanUserLoginAsync(Paid, "wrong")).Error);
+    }
+
     [Theory]
     [InlineData("active", true)]
     [InlineData(" Trialing ", true)]

@@ -1,6 +1,7 @@
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
 using System.Threading;
 using VpnService;
@@ -177,6 +178,51 @@ public sealed class VpnTests : IDisposable
         }
     }
 
+    [Fact]
+    public void RepeatClicksWhileTheFirstConnectAwaitsStartOneTunnel() => OnHome(home =>
+    {
+        var log = new StringWriter();
+        TextWriter console = Console.Out;
+        Console.SetOut(log);
+        try
+        {
+            for (int i = 0; i < 3; i++)
+                Call(home, "btnConnect_Click", home, EventArgs.Empty);
+            Pump(() => Face(home) == ConnectFace.Connected && Idle(home));
+        }
+        finally
+        {
+            Console.SetOut(console);
+        }
+
+        Assert.Single(log.ToString().Split('\n'), line => line.StartsWith("start", StringComparison.Ordinal));
+    });
+
+    [Fact]
+    public void SwitchToAServerWithABrokenConfigShowsTheErrorAndPollingGoesOn() => OnHome(home =>
+    {
+        Call(home, "btnConnect_Click", home, EventArgs.Empty);
+        Pump(() => Face(home) == ConnectFace.Connected && Idle(home));
+        var dialogs = new List<string>();
+        using var driver = new System.Windows.Forms.Timer { Interval = 50 };
+        driver.Tick += (_, _) =>
+        {
+            if (Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Modal && f.Visible) is not { } dialog)
+                return;
+            dialogs.Add(string.Join("|", All(dialog).Select(c => c.Text)));
+            All(dialog).OfType<Button>().First(b => b.Text is "Switch" or "OK").PerformClick();
+        };
+        driver.Start();
+
+        Call(home, "ChangeSelectedServer", Global.servers[1]);
+        Pump(() => dialogs.Count == 2 && Idle(home));
+
+        Assert.Contains("Couldn't connect to this server", dialogs.Last());
+        Assert.Equal(ConnectFace.Idle, Face(home));
+        Assert.True(((System.Windows.Forms.Timer)Field(home, "timer1")).Enabled);
+        Assert.Equal("terminated", Task.Run(() => _vpn.Status()).Result.Item2);
+    });
+
     [Theory]
     [InlineData(true, "running", "Disconnect")]
     [InlineData(true, " running\r\n", "Disconnect")]
@@ -239,6 +285,70 @@ public sealed class VpnTests : IDisposable
         Assert.Equal(CommandResponse.ServiceStartFailed, (await _vpn.Status()).Item1);
         silent.Stop();
     });
+
+    /// <summary>
+    /// A signed-in home screen as ConnectionForm_Load leaves it, over the portal stand-in, with a
+    /// good server picked and one whose config is not base64 in the list.
+    /// </summary>
+    private static void OnHome(Action<ConnectionForm> test)
+    {
+        var context = SynchronizationContext.Current;
+        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+        var settings = Properties.Settings.Default;
+        var saved = (Global.username, Global.password, Global.servers, settings.PortalRoot, settings.ShowNotifications, settings.LastServerID);
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        using var portal = Portal.PortalStandIn.Start(port, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "portal-data.json"));
+        try
+        {
+            (Global.username, Global.password) = ("paid@example.test", "paid-pass-1");
+            settings.PortalRoot = portal.Root;
+            settings.ShowNotifications = false;
+            Global.servers = new List<Server>
+            {
+                new() { Id = 1, Name = "Sydney", Country = "Australia", Base64Data = Convert.ToBase64String(Encoding.UTF8.GetBytes(Config("syd.example"))) },
+                new() { Id = 2, Name = "London", Country = "United Kingdom", Base64Data = "not base64!" },
+            };
+            using var home = new ConnectionForm();
+            var load = typeof(ConnectionForm).GetMethod("ConnectionForm_Load", BindingFlags.Instance | BindingFlags.NonPublic)!;
+            home.Load -= (EventHandler)Delegate.CreateDelegate(typeof(EventHandler), home, load);
+            Call(home, "PopulateListView", Global.servers, "");
+            Call(home, "ChangeSelectedServer", Global.servers[0]);
+            _ = home.Handle;
+            test(home);
+        }
+        finally
+        {
+            (Global.username, Global.password, Global.servers, settings.PortalRoot, settings.ShowNotifications, settings.LastServerID) = saved;
+            settings.Save();
+            SynchronizationContext.SetSynchronizationContext(context);
+        }
+    }
+
+    private static ConnectFace Face(ConnectionForm home) => ((ConnectPowerButton)Field(home, "_power")).Face;
+
+    /// <summary>No click owns the button and no connect or switch holds the gate.</summary>
+    private static bool Idle(ConnectionForm home) =>
+        !(bool)Field(home, "_connectClickBusy") && ((SemaphoreSlim)Field(home, "_connectGate")).CurrentCount == 1;
+
+    private static object Field(object target, string name) =>
+        target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(target)!;
+
+    private static void Call(object target, string method, params object?[] args) =>
+        target.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(target, args);
+
+    private static IEnumerable<Control> All(Control root) => root.Controls.Cast<Control>().SelectMany(All).Prepend(root);
+
+    private static void Pump(Func<bool> done)
+    {
+        for (var clock = System.Diagnostics.Stopwatch.StartNew(); !done() && clock.ElapsedMilliseconds < 10000;)
+        {
+            Application.DoEvents();
+            Thread.Sleep(10);
+        }
+    }
 
     /// <summary>
     /// Runs an async test off the test thread and waits: the bridge's awaits then never move the

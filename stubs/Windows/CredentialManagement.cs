@@ -44,11 +44,9 @@ public sealed class Credential : IDisposable
         }
     }
 
-    /// <summary>Writes the entry. With no username and no password nothing is written.</summary>
+    /// <summary>Writes the entry; a missing username or password is stored empty.</summary>
     public bool Save()
     {
-        if (string.IsNullOrEmpty(Username) && string.IsNullOrEmpty(Password))
-            return true;
         var path = FilePath;
         Directory.CreateDirectory(StoreFolder);
         var tmp = path + ".tmp";
