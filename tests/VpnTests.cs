@@ -186,8 +186,13 @@ public sealed class VpnTests : IDisposable
         Console.SetOut(log);
         try
         {
+            // Held as a server switch holds it, so the first click is still awaiting when the
+            // others come.
+            var gate = (SemaphoreSlim)Field(home, "_connectGate");
+            gate.Wait();
             for (int i = 0; i < 3; i++)
                 Call(home, "btnConnect_Click", home, EventArgs.Empty);
+            gate.Release();
             Pump(() => Face(home) == ConnectFace.Connected && Idle(home));
         }
         finally
